@@ -101,9 +101,9 @@ internal static class ZealSplitLauncher {
     // applies only to HTTP requests.
     if (http != null) http.ReadWriteTimeout = timeout;
     using (WebResponse response = request.GetResponse())
-    using (Stream response_stream = response.GetResponseStream()) {
+    using (Stream responseStream = response.GetResponseStream()) {
       MemoryStream ms = new MemoryStream();
-      response_stream.CopyTo(ms);
+      responseStream.CopyTo(ms);
       return ms.ToArray();
     }
   }
