@@ -111,9 +111,8 @@ internal static class ZealSplitLauncher {
     List<string> roots = new List<string>();
     string javaHome = Environment.GetEnvironmentVariable("JAVA_HOME");
     if (!string.IsNullOrEmpty(javaHome)) roots.Add(javaHome);
-    string[] knownRoots = { "ProgramW6432", "ProgramFiles", "ProgramFiles(x86)" };
-    foreach (string environment in knownRoots) {
-      string root = Environment.GetEnvironmentVariable(environment);
+    foreach (string variable in new string[] { "ProgramW6432", "ProgramFiles", "ProgramFiles(x86)" }) {
+      string root = Environment.GetEnvironmentVariable(variable);
       if (!string.IsNullOrEmpty(root) && Directory.Exists(Path.Combine(root, "Java")))
         foreach (string pattern in new string[] { "jre1.8*", "jdk1.8*" }) roots.AddRange(Directory.GetDirectories(Path.Combine(root, "Java"), pattern));
     }
